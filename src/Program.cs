@@ -22,7 +22,7 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        string exe = Process.GetCurrentProcess().MainModule.FileName;
+        string exe = Assembly.GetExecutingAssembly().Location;
         string exeDir = Path.GetDirectoryName(exe);
         try
         {
@@ -168,7 +168,7 @@ internal static class Program
         string temp = target + ".part";
         if (Directory.Exists(temp)) Directory.Delete(temp, true);
         Directory.CreateDirectory(temp);
-        string tempFull = Path.GetFullPath(temp).TrimEnd('\\') + "\\";
+        string tempFull = Path.GetFullPath(temp).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload"))
         {
             if (s == null) throw new InvalidOperationException("The launcher file is damaged (no payload). Download it again.");
@@ -182,10 +182,10 @@ internal static class Program
                 long done = 0;
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string output = Path.GetFullPath(Path.Combine(temp, entry.FullName.Replace('/', '\\')));
+                    string output = Path.GetFullPath(Path.Combine(temp, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     // Resolving the combined path and prefix-checking it against the staging
                     // folder rejects entries whose names climb out with "..\" or are rooted; the
-                    // trailing backslash on tempFull stops a sibling such as "x.part2" from
+                    // trailing separator on tempFull stops a sibling such as "x.part2" from
                     // matching.
                     if (!output.StartsWith(tempFull, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Unsafe path in the launcher package.");
