@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -12,6 +11,7 @@ internal sealed class Bootstrap
     public static readonly Type Program = Type.GetType("Program, L2Solvitec", true);
     public const string Id = "1.1.0-612317403835";
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "l2s-" + Guid.NewGuid().ToString("N"));
+    public string Exe { get { return Path.Combine(Dir, "L2Solvitec.exe"); } }
     public string Runtime { get { return Path.Combine(Dir, ".launcher", "runtime", Id); } }
     public int ExitCode;
     public string[] Lines;
@@ -19,13 +19,13 @@ internal sealed class Bootstrap
     public Bootstrap()
     {
         Directory.CreateDirectory(Dir);
-        File.Copy(Program.Assembly.Location, Path.Combine(Dir, "L2Solvitec.exe"));
+        File.Copy(Program.Assembly.Location, Exe);
     }
 
     // While the bootstrap runs, whileRunning is called every 200 ms; after 60 s it is killed.
     public void Start(string arguments, string tmpDir = null, Action whileRunning = null)
     {
-        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "L2Solvitec.exe") + "\" " + arguments);
+        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments);
         start.UseShellExecute = false;
         start.RedirectStandardOutput = true;
         start.WorkingDirectory = Path.GetTempPath();

@@ -24,7 +24,7 @@ public class JobTests
         Bootstrap b = new Bootstrap();
         b.Start("one \"two words\" \"say \\\"hi\\\"\" \"\"");
         Assert.Equal(0, b.ExitCode);
-        Assert.Equal(new[] { "[one]", "[two words]", "[say \"hi\"]", "[]", b.Dir, Path.Combine(b.Dir, "L2Solvitec.exe"), b.Dir, "L2 Solvitec Launcher" }, b.Lines);
+        Assert.Equal(new[] { "[one]", "[two words]", "[say \"hi\"]", "[]", b.Dir, b.Exe, b.Dir, "L2 Solvitec Launcher" }, b.Lines);
     }
 
     [Fact]
