@@ -132,7 +132,9 @@ internal static class Program
         {
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("splash"))
             {
-                if (s != null) background = Image.FromStream(s);
+                // An image read from a stream needs that stream for as long as it is drawn, so a
+                // copy that holds its own pixels is kept.
+                if (s != null) using (Image image = Image.FromStream(s)) background = new Bitmap(image);
             }
         }
         catch { background = null; }
@@ -292,8 +294,8 @@ internal sealed class SplashForm : Form
         }
         using (Font text = new Font("Segoe UI", 9.0F))
         using (Brush brush = new SolidBrush(Color.FromArgb(237, 230, 217)))
+        using (StringFormat format = new StringFormat())
         {
-            StringFormat format = new StringFormat();
             format.Alignment = StringAlignment.Center;
             e.Graphics.DrawString("Preparing the launcher (first start only)... " + percent + "%", text, brush, new RectangleF(0, 276, 520, 20), format);
         }
