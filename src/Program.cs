@@ -70,8 +70,7 @@ internal static class Program
         // the same folder serialize while copies aiming at different folders do not block each
         // other. Math.Abs of int.MinValue would throw.
         string mutexName = "Local\\L2SolvitecLauncherUnpack-" + Math.Abs(chosen.ToLowerInvariant().GetHashCode());
-        bool created;
-        using (Mutex lockTarget = new Mutex(false, mutexName, out created))
+        using (Mutex lockTarget = new Mutex(false, mutexName))
         {
             bool owned = false;
             try { owned = lockTarget.WaitOne(TimeSpan.FromSeconds(180)); }
